@@ -249,6 +249,7 @@ public class Form1 : Form
 
         var body = new Panel { Dock = DockStyle.Fill, BackColor = UiTheme.WindowBackground, Padding = new Padding(20) };
         Controls.Add(body);
+        body.BringToFront();
 
         BuildLoginPanel();
         BuildRecordPanel();
