@@ -729,6 +729,9 @@ public class Form1 : Form
             var resampledWav = await Task.Run(() => SystemAudioRecorder.ResampleTo16kMonoWav(wavPath));
 
             _localQueue.Enqueue(resampledWav, title);
+            // The original WAV is deleted only once its resampled copy is queued; after a failure
+            // it stays on disk. Only the resampled copy reaches the local queue.
+            try { File.Delete(wavPath); } catch { }
             BeginInvoke(() => _statusLabel.Text = "به صف رونویسی محلی اضافه شد.");
         }
         catch (Exception ex)
@@ -737,9 +740,6 @@ public class Form1 : Form
         }
         finally
         {
-            // The original WAV is deleted in the finally block, so it is removed whether
-            // resampling succeeds or fails. Only the resampled copy reaches the local queue.
-            try { File.Delete(wavPath); } catch { }
             // This is the only place on the local path that re-enables the start button. It runs
             // whether resampling succeeded or failed.
             BeginInvoke(() => _startStopButton.Enabled = true);
@@ -766,12 +766,10 @@ public class Form1 : Form
             });
             return;
         }
-        finally
-        {
-            // The raw WAV is removed on both outcomes. After an encoding failure the recording's
-            // audio is no longer on disk.
-            try { File.Delete(wavPath); } catch { }
-        }
+
+        // The raw WAV is removed only once it is encoded. After an encoding failure the recording's
+        // audio stays on disk.
+        try { File.Delete(wavPath); } catch { }
 
         // Hand off to the queue immediately - the send+transcribe pipeline is
         // then shared by live-recordings and queued pending ones alike, so an

@@ -53,6 +53,20 @@ public class ServerTranscriptionTests
         app.WaitForText("_statusLabel", "رونویسی با خطا متوقف شد: حجم دریافتی (10 بایت");
     }
 
+    [Fact]
+    public void ARecordingThatCannotBeConvertedStaysOnDisk()
+    {
+        using var app = new App();
+        foreach (var handOff in new[] { "CompressAndUploadRecordingAsync", "HandOffToLocalQueueAsync" })
+        {
+            var wav = Path.GetTempFileName();
+            var method = typeof(Form1).GetMethod(handOff, BindingFlags.NonPublic | BindingFlags.Instance)!;
+            ((Task)method.Invoke(app.Form, new object[] { wav, "unreadable" })).Wait(10_000);
+
+            Assert.True(File.Exists(wav), handOff + " deleted the only copy of the recording");
+        }
+    }
+
     private static string Status(App app, int sessionId) =>
         app.Field<ApiClient>("_api").GetStatusAsync(sessionId).Result.Body!.Value.GetRawText();
 }
