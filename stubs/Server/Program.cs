@@ -98,7 +98,7 @@ app.MapPost("/api/recordings/{id:int}/complete", (HttpRequest request, int id) =
     else
     {
         session.Status = "Processing";
-        session.TotalSegments = (int)Math.Clamp(bytes.Length / 32768, 1, 5);
+        session.TotalSegments = Math.Clamp(bytes.Length / 32768, 1, 5);
         session.Transcript = $"[متن آزمایشی سرور جایگزین] «{session.Title}»: {bytes.Length} بایت در {session.TotalChunks} قطعه، SHA-256 {Convert.ToHexString(SHA256.HashData(bytes))[..16]}";
     }
 
